@@ -1,0 +1,10 @@
+namespace StalkerLauncher.Models;
+
+/// <summary>
+/// Workshop is zero, so default(ModSource) is Workshop.
+/// </summary>
+public enum ModSource
+{
+    Workshop,
+    Cdn
+}

@@ -1,0 +1,19 @@
+using Microsoft.Win32;
+using StalkerLauncher.Models;
+using StalkerLauncher.ViewModels;
+
+namespace StalkerLauncher.ViewModels;
+
+/// <summary>
+/// Main is zero, so default(AppView) is Main.
+/// </summary>
+public enum AppView
+{
+    Main,
+    Settings,
+    Loading,
+    OnboardSteam,
+    Register,
+    OnboardPath,
+    News,
+}
