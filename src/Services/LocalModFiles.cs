@@ -8,7 +8,7 @@ namespace StalkerLauncher.Services;
 /// where known, the bytes done and in total. <paramref name="Verifying"/> is set while
 /// files are being checked rather than written.
 /// </summary>
-public readonly record struct ModProgress(string ModName, int Index, int Total, double Percent,
+public record struct ModProgress(string ModName, int Index, int Total, double Percent,
     ulong BytesDone = 0, ulong BytesTotal = 0, bool Verifying = false);
 
 /// <summary>
@@ -241,7 +241,7 @@ public sealed class LocalModFiles
         // Measure can grow between the two calls if files are written meanwhile, so the result is
         // floored at 0.
         var freed = Math.Max(0, before - Measure());
-        return new(failed == 0 ? ClearOutcome.Cleared : ClearOutcome.Incomplete, freed, failed);
+        return new(failed == 0 ? ClearOutcome.Done : ClearOutcome.Partial, freed, failed);
     }
 
     private IEnumerable<string> Roots()
