@@ -11,12 +11,12 @@ public static class AppConfig
     public static string LauncherVersion { get; } =
         typeof(AppConfig).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
 
-    private static readonly string? Site =
+    private static string? Site =>
         Environment.GetEnvironmentVariable("LAUNCHER_SITE") is { Length: > 0 } site
             ? site.TrimEnd('/') + "/"
             : null;
 
-    public static string ApiBase { get; } = Site is null ? "https://launcher-api.example/api/launcher" : Site + "api/launcher";
+    public static string ApiBase => Site is null ? "https://launcher-api.example/api/launcher" : Site + "api/launcher";
 
     public static string ApiVersion => ApiBase + "?version";
     public static string ApiMods => ApiBase + "?mods";
@@ -26,10 +26,10 @@ public static class AppConfig
     public static string ApiNews => ApiBase + "?news";
 
     /// <summary>Built-in CDN bases, each ending in '/'.</summary>
-    public static string[] CdnBases { get; } = Site is null ? ["https://gamehub.example/cdn/"] : [Site + "cdn/"];
+    public static string[] CdnBases => Site is null ? ["https://gamehub.example/cdn/"] : [Site + "cdn/"];
 
     /// <summary>Steam's web API, ending in '/'; under <c>LAUNCHER_SITE</c> the stand-in's <c>steam/</c>.</summary>
-    public static string SteamWebApi { get; } = Site is null ? "https://api.steampowered.com/" : Site + "steam/";
+    public static string SteamWebApi => Site is null ? "https://api.steampowered.com/" : Site + "steam/";
 
     /// <summary>Приложение Discord, от имени которого показывается статус игрока.</summary>
     public const string DiscordApplicationId = "1310000000000000000";
