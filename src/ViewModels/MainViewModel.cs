@@ -1519,6 +1519,30 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
+    /// Наша сборка: её папку наполняет CDN (см. EnsureOurModOffWorkshopAsync). Steam, не
+    /// принявший переданную ему сборку, её больше не получает, а от прежних номеров
+    /// в Workshop отписываемся, когда их копии уже перенесены.
+    /// </summary>
+    private async Task<string> EnsureOurModAsync(WorkshopMod mod, int index, int total, IProgress<ModProgress> progress)
+    {
+        var s = _store.Settings;
+        // Передача в учёт Steam (HandOurItemToSteamAsync) не прижилась, если Steam не считает
+        // сборку установленной: этот номер больше не передаём.
+        if (s.OurWorkshopHandedOver == _ourId && s.OurWorkshopHandOverFailed != _ourId && !_steam.IsInstalled(_ourId))
+        {
+            WorkshopAdoption.Log($"{_ourId}: Steam does not hold the handed-over item, no more hand-overs of it");
+            s.OurWorkshopHandOverFailed = _ourId;
+            _store.Save();
+        }
+        var cdnMod = new WorkshopMod { Name = "@STALKER_RP", Source = ModSource.Cdn };
+        var ownCopy = Path.Combine(_localFiles.ModsRoot, "@STALKER_RP");
+        var folder = await EnsureOurModOffWorkshopAsync(mod.Name, cdnMod, ownCopy, s.WorkshopPath ?? string.Empty, index, total, progress);
+        foreach (var id in _ourIds.Where(x => x != _ourId))
+            _steam.Unsubscribe(id);
+        return folder;
+    }
+
+    /// <summary>
     /// Наша сборка, которой нет на Workshop: CDN наполняет папку Workshop (туда же
     /// переносятся прежние копии), а в своей папке лежат жёсткие ссылки на неё.
     /// Без папки Workshop CDN наполняет свою.
