@@ -58,7 +58,7 @@ public sealed class LocalFileState
 public sealed partial class CdnModService
 {
     // сравнение без регистра, '@', пробелов, '_' и '-'
-    private static string Loosen(string name) =>
+    internal static string Loosen(string name) =>
         new string(name.Where(c => c is not ('@' or ' ' or '_' or '-')).ToArray()).ToLowerInvariant();
 
     // попытки идут по основам в порядке ответа; докачка продолжает тот же .part

@@ -59,9 +59,7 @@ public sealed class ServerQueryService
 
     /// <summary>Whether a listed name is our build's, "@STALKER_RP", ignoring case, '@', spaces, '_' and '-'.</summary>
     public static bool IsOurModName(string name) =>
-        string.Equals(Loosen(name ?? string.Empty), Loosen(OurFolder), StringComparison.OrdinalIgnoreCase);
-
-    private static string Loosen(string name) => string.Concat(name.Where(c => c is not ('@' or ' ' or '_' or '-')));
+        CdnModService.Loosen(name ?? string.Empty) == CdnModService.Loosen(OurFolder);
 
     /// <summary>
     /// The item's content manifest, size in bytes and update time (Unix seconds) from
