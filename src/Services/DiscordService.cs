@@ -9,8 +9,8 @@ namespace StalkerLauncher.Services;
 /// </summary>
 public sealed class DiscordService : IDisposable
 {
-    private const string SiteUrl = "https://community.example/";
-    private const string DownloadUrl = "https://community.example/launcher";
+    internal const string SiteUrl = "https://community.example/";
+    internal const string DownloadUrl = "https://community.example/launcher";
 
     /// <summary>How often the game process is looked for between RefreshActivity calls.</summary>
     private static readonly TimeSpan PollEvery = TimeSpan.FromSeconds(15);
