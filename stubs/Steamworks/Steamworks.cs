@@ -63,7 +63,6 @@ public struct CSteamID
 {
     public ulong m_SteamID;
     public CSteamID(ulong id) { m_SteamID = id; }
-    public override string ToString() => m_SteamID.ToString(CultureInfo.InvariantCulture);
 }
 
 public struct PublishedFileId_t
@@ -77,14 +76,12 @@ public struct AppId_t
 {
     public uint m_AppId;
     public AppId_t(uint value) { m_AppId = value; }
-    public override string ToString() => m_AppId.ToString(CultureInfo.InvariantCulture);
 }
 
 public struct SteamAPICall_t
 {
     public ulong m_SteamAPICall;
     public SteamAPICall_t(ulong value) { m_SteamAPICall = value; }
-    public override string ToString() => m_SteamAPICall.ToString(CultureInfo.InvariantCulture);
 }
 
 public struct DownloadItemResult_t
