@@ -51,11 +51,12 @@ public partial class App : Application
         window.Show();
     }
 
-    private static void OnDispatcherException(object sender, DispatcherUnhandledExceptionEventArgs e)
+    private void OnDispatcherException(object sender, DispatcherUnhandledExceptionEventArgs e)
     {
         CrashReporter.Report(e.Exception, "Dispatcher");
-        // Окно остаётся: игрок уже увидел сообщение и может продолжить.
-        e.Handled = true;
+        // Окно остаётся: игрок уже увидел сообщение и может продолжить. Сбой до показа окна
+        // завершает приложение.
+        e.Handled = MainWindow is { IsVisible: true };
     }
 
     protected override void OnExit(ExitEventArgs e)

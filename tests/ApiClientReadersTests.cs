@@ -10,16 +10,9 @@ public sealed class ApiClientReadersTests : IDisposable
     private const string Server =
         """{"name": "Zone", "ip": "127.0.0.1", "game_port": 2302, "port": 27016, "players": 5, "max_players": 60}""";
 
-    private readonly TempSite _t = new();
-    private readonly string? _before = Environment.GetEnvironmentVariable("LAUNCHER_SITE");
+    private readonly TempSite _t = new(true);
 
-    public ApiClientReadersTests() => Environment.SetEnvironmentVariable("LAUNCHER_SITE", _t.Site.Address);
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("LAUNCHER_SITE", _before);
-        _t.Dispose();
-    }
+    public void Dispose() => _t.Dispose();
 
     [Theory]
     [InlineData("[S]")]

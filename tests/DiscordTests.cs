@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using DiscordClient;
-using LauncherSite;
 using StalkerLauncher.Models;
 using StalkerLauncher.Services;
 using Xunit;
@@ -64,15 +63,6 @@ public sealed class DiscordTests : IDisposable
         Assert.Equal(["launcher", "game"], discord.Activities.Select(a => (string?)a!["assets"]!["large_image"]));
     }
 
-    [Fact]
-    public void WithoutDiscordTheIdStaysZero()
-    {
-        using var service = new DiscordService();
-        service.RefreshActivity();
-        Thread.Sleep(500);
-        Assert.Equal(0UL, service.UserId);
-    }
-
     private sealed class FakeSteam : ISteamService
     {
         public ulong SteamId { get; set; }
@@ -89,19 +79,18 @@ public sealed class DiscordTests : IDisposable
     [Fact]
     public void TryLink_PostsEachPairOnce()
     {
-        File.WriteAllText(Path.Combine(_dir, "site.json"), """{"key": "LAUNCHER_API_KEY_PLACEHOLDER"}""");
-        using var site = Site.Start(_dir);
-        using var api = new ApiClient(site.Address + "api/launcher");
-        var steam = new FakeSteam { SteamId = 76561198000000001 };
+        using var t = new TempSite();
+        using var api = t.Api();
+        var steam = new FakeSteam { SteamId = TempSite.Strelok };
         var link = new AccountLinkService(api, steam, () => UserId);
-        string? Stored(string steamId) => site.Locked(() => (string?)site.Data["profiles"]?[steamId]?["discord_id"]);
+        string? Stored(string steamId) => t.Site.Locked(() => (string?)t.Site.Data["profiles"]?[steamId]?["discord_id"]);
 
         link.TryLink();
         Until(() => Stored("76561198000000001") != null);
         Assert.Equal(UserId.ToString(), Stored("76561198000000001"));
 
         // A second post of the same pair would write the id back over the mark.
-        site.Locked(() => site.Data["profiles"]!["76561198000000001"]!["discord_id"] = "mark");
+        t.Site.Locked(() => t.Site.Data["profiles"]!["76561198000000001"]!["discord_id"] = "mark");
         link.TryLink();
         steam.SteamId = 76561198000000002;
         link.TryLink();

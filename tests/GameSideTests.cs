@@ -129,12 +129,12 @@ public class SteamPathResolverTests : GameSideTest
     }
 
     [Fact]
-    public void Resolve_OldVdf_TakesTheLibraryWithTheGameFolder_NoSteamLeavesSettings()
+    public void Resolve_NoLibraryListsDayZ_TakesTheOneWithTheGameFolder_NoSteamLeavesSettings()
     {
         var lib = Path.Combine(Root, "D");
         Directory.CreateDirectory(Path.Combine(lib, "steamapps", "common", "DayZ"));
         Write(Path.Combine("Steam", "steamapps", "libraryfolders.vdf"), $$"""
-            "LibraryFolders" { "TimeNextStatsReport" "1700000000" "ContentStatsID" "-1" "1" "{{Root}}/E" "2" "{{lib}}" }
+            "libraryfolders" { "1" { "path" "{{Root}}/E" } "2" { "path" "{{lib}}" "apps" { "228980" "1" } } }
             """);
         var s = new LauncherSettings();
         new SteamPathResolver(Path.Combine(Root, "Steam")).Resolve(s);
@@ -152,14 +152,14 @@ public class DayZVideoConfigTests : GameSideTest
     public void Apply_RewritesTheChosenKeys_KeepsOtherLines()
     {
         var cfg = Write("DayZ_X64.cfg", "language=\"Russian\";\r\nResolution_W=800;\r\nResolution_H=600;\r\nrefresh=60;\r\n");
-        Assert.Equal(("", "800x600", ""), DayZVideoConfig.Current(Root));
+        Assert.Equal(("800x600", ""), DayZVideoConfig.Current(Root));
         var s = new LauncherSettings { DisplayMode = "window", Resolution = "1920x1080", VSync = "off" };
 
         DayZVideoConfig.Apply(s, Root);
 
         Assert.Equal(["language=\"Russian\";", "Resolution_W=1920;", "Resolution_H=1080;", "refresh=60;", "vsync=0;"],
             File.ReadAllLines(cfg));
-        Assert.Equal(("", "1920x1080", "off"), DayZVideoConfig.Current(Root));
+        Assert.Equal(("1920x1080", "off"), DayZVideoConfig.Current(Root));
         Assert.Contains("Resolution_W=800;", File.ReadAllText(cfg + ".launcher-backup"));
         // The display mode goes to the game as -window, and "as in game" writes nothing.
         Assert.Empty(DayZVideoConfig.Wanted(new LauncherSettings { DisplayMode = "fullscreen" }));

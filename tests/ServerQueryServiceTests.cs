@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using DayZQueryPort;
-using LauncherSite;
 using StalkerLauncher.Localization;
 using StalkerLauncher.Models;
 using StalkerLauncher.Services;
@@ -83,25 +82,14 @@ public class ServerQueryWorkshopTests
     [Fact]
     public async Task WorkshopItemContentComesFromGetPublishedFileDetails()
     {
-        var dir = Directory.CreateTempSubdirectory().FullName;
-        var before = Environment.GetEnvironmentVariable("LAUNCHER_SITE");
-        try
-        {
-            File.WriteAllText(Path.Combine(dir, "site.json"), """
-                {"workshop": {"3827154403": {"title": "STALKER RP", "file_size": 123456789012,
-                 "hcontent_file": "18000000000000000001", "time_updated": 1750000000}}}
-                """);
-            using var site = Site.Start(dir);
-            Environment.SetEnvironmentVariable("LAUNCHER_SITE", site.Address);
+        using var t = new TempSite(true);
+        t.Set("workshop", """
+            {"3827154403": {"title": "STALKER RP", "file_size": 123456789012,
+             "hcontent_file": "18000000000000000001", "time_updated": 1750000000}}
+            """);
 
-            Assert.Equal((18000000000000000001UL, 123456789012L, 1750000000L),
-                await ServerQueryService.WorkshopItemContentAsync(3827154403));
-            Assert.Null(await ServerQueryService.WorkshopItemContentAsync(1));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("LAUNCHER_SITE", before);
-            Directory.Delete(dir, true);
-        }
+        Assert.Equal((18000000000000000001UL, 123456789012L, 1750000000L),
+            await ServerQueryService.WorkshopItemContentAsync(3827154403));
+        Assert.Null(await ServerQueryService.WorkshopItemContentAsync(1));
     }
 }

@@ -18,12 +18,16 @@ internal sealed class TempSite : IDisposable
     public readonly string Dir = Directory.CreateTempSubdirectory("site").FullName;
     public readonly Site Site;
     public readonly SettingsStore Store;
+    private readonly bool _asLauncherSite;
+    private readonly string? _siteBefore = Environment.GetEnvironmentVariable("LAUNCHER_SITE");
 
-    public TempSite()
+    /// <param name="asLauncherSite">Points LAUNCHER_SITE at this site until Dispose (tests in the "env" collection).</param>
+    public TempSite(bool asLauncherSite = false)
     {
         File.WriteAllText(Path.Combine(Dir, "site.json"), Json);
         Site = Site.Start(Dir);
         Store = new SettingsStore(Path.Combine(Dir, "settings.json"));
+        if (_asLauncherSite = asLauncherSite) Environment.SetEnvironmentVariable("LAUNCHER_SITE", Site.Address);
     }
 
     public string Cdn => Site.Address + "cdn/";
@@ -36,6 +40,7 @@ internal sealed class TempSite : IDisposable
 
     public void Dispose()
     {
+        if (_asLauncherSite) Environment.SetEnvironmentVariable("LAUNCHER_SITE", _siteBefore);
         Site.Dispose();
         Directory.Delete(Dir, true);
     }

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
-using LauncherSite;
 using StalkerLauncher.Localization;
 using StalkerLauncher.Services;
 using Xunit;
@@ -24,25 +23,21 @@ public sealed class UpdateServiceTests : IDisposable
     private static readonly string Build = BuildOf(NewExePath);
 
     private readonly string _root = Directory.CreateTempSubdirectory("update-test-").FullName;
-    private readonly string? _siteBefore = Environment.GetEnvironmentVariable("LAUNCHER_SITE");
-    private readonly Site _site;
+    private readonly TempSite _t = new(true);
     private readonly string _exe;
     private readonly List<string> _started = [];
 
     public UpdateServiceTests()
     {
-        Directory.CreateDirectory(Path.Combine(_root, "data", "cdn", "launcher"));
+        Directory.CreateDirectory(Path.Combine(_t.Site.CdnDir, "launcher"));
         Directory.CreateDirectory(Path.Combine(_root, "app"));
         _exe = Path.Combine(_root, "app", ExeName);
         File.WriteAllBytes(_exe, OldExe);
-        _site = Site.Start(Path.Combine(_root, "data"));
-        Environment.SetEnvironmentVariable("LAUNCHER_SITE", _site.Address);
     }
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable("LAUNCHER_SITE", _siteBefore);
-        _site.Dispose();
+        _t.Dispose();
         Directory.Delete(_root, true);
     }
 
@@ -52,7 +47,7 @@ public sealed class UpdateServiceTests : IDisposable
         Announce(Build, Zip(ExeName, NewExe));
         var update = await Service().CheckAsync();
         Assert.Equal(Build, update!.Version);
-        Assert.Equal(_site.Address + "cdn/launcher/StalkerLauncher.zip", update.Url);
+        Assert.Equal(_t.Site.Address + "cdn/launcher/StalkerLauncher.zip", update.Url);
         Assert.Null(update.Blocked);
 
         // AppConfig.LauncherVersion is 1.0.0; "1.0.0.0" is the same version.
@@ -69,7 +64,7 @@ public sealed class UpdateServiceTests : IDisposable
         Announce("not a version", Zip(ExeName, NewExe));
         await Assert.ThrowsAsync<ServerUnreachableException>(() => Service().CheckAsync());
 
-        _site.Dispose();
+        _t.Site.Dispose();
         var e = await Assert.ThrowsAsync<ServerUnreachableException>(() => Service().CheckAsync());
         Assert.Equal(L.ServerUnreachable, e.Message);
     }
@@ -148,8 +143,8 @@ public sealed class UpdateServiceTests : IDisposable
 
     private void Announce(string version, byte[] archive, string? sha256 = null)
     {
-        File.WriteAllBytes(Path.Combine(_root, "data", "cdn", "launcher", "StalkerLauncher.zip"), archive);
-        _site.Data["update"] = new JsonObject
+        File.WriteAllBytes(Path.Combine(_t.Site.CdnDir, "launcher", "StalkerLauncher.zip"), archive);
+        _t.Site.Data["update"] = new JsonObject
         {
             ["version"] = version,
             ["url"] = "cdn/launcher/StalkerLauncher.zip",

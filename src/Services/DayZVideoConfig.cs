@@ -9,8 +9,7 @@ namespace StalkerLauncher.Services;
 /// </summary>
 /// <remarks>
 /// The cfg key for the display mode is unknown, so the display mode is not written here: it
-/// reaches the game as <c>-window</c> (see <see cref="GameLauncher.Launch"/>), and
-/// <see cref="Current"/> reports it as "".
+/// reaches the game as <c>-window</c> (see <see cref="GameLauncher.Launch"/>).
 /// </remarks>
 public static class DayZVideoConfig
 {
@@ -53,19 +52,19 @@ public static class DayZVideoConfig
 
     /// <summary>
     /// What the cfg holds now, in the encodings of <see cref="LauncherSettings"/>: "" where it
-    /// says nothing (and always for the display mode).
+    /// says nothing.
     /// </summary>
-    public static (string DisplayMode, string Resolution, string VSync) Current(string? folder = null)
+    public static (string Resolution, string VSync) Current(string? folder = null)
     {
         var path = Path.Combine(folder ?? DayZLastServer.ProfileFolder, FileName);
         string text;
         try { text = File.ReadAllText(path); }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return ("", "", ""); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return ("", ""); }
         string Value(string key) => Line(key).Match(text).Groups[1].Value.Trim();
         var (w, h) = (Value("Resolution_W"), Value("Resolution_H"));
         var resolution = w.Length > 0 && h.Length > 0 ? w + "x" + h : "";
         var vsync = Value("vsync") switch { "0" => "off", "" => "", _ => "on" };
-        return ("", resolution, vsync);
+        return (resolution, vsync);
     }
 
     /// <summary>The whole line of a key, its value (up to ';') in group 1.</summary>

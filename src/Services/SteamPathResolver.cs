@@ -1,5 +1,4 @@
 using System.IO;
-using System.Text.RegularExpressions;
 
 namespace StalkerLauncher.Services;
 
@@ -10,9 +9,6 @@ namespace StalkerLauncher.Services;
 public sealed class SteamPathResolver
 {
     private const string AppId = "221100";
-
-    /// <summary>A quoted KeyValues string (group 1, still escaped) or a brace.</summary>
-    private static readonly Regex Token = new(@"""((?:\\.|[^""\\])*)""|[{}]", RegexOptions.CultureInvariant);
 
     private readonly string? _steamFolder;
 
@@ -47,42 +43,18 @@ public sealed class SteamPathResolver
     private static string FindLibrary(string steam)
     {
         var vdf = Path.Combine(steam, "steamapps", "libraryfolders.vdf");
-        var root = File.Exists(vdf) ? Parse(File.ReadAllText(vdf)) : [];
+        int p = 0;
+        var top = File.Exists(vdf) ? WorkshopAdoption.ParseBlock(File.ReadAllText(vdf), ref p, true) : null;
         List<string> libraries = [steam];
-        // One top-level block: "libraryfolders" now, "LibraryFolders" before 2021.
-        foreach (var (key, value) in root.Values.OfType<Dictionary<string, object>>().FirstOrDefault() ?? [])
+        // "libraryfolders" { "0" { "path" "…" "apps" { "221100" "…" } } }
+        foreach (var entry in top?.FirstOrDefault(n => n.Children is not null)?.Children ?? [])
         {
-            if (!int.TryParse(key, out _)) continue;   // the old shape also holds TimeNextStatsReport and the like
-            var entry = value as Dictionary<string, object>;
-            // New shape: "0" { "path" "…" "apps" { "221100" "…" } }; old shape: "1" "D:\\Lib".
-            if ((entry is null ? value : entry.GetValueOrDefault("path")) is not string path || path.Length == 0) continue;
-            if (entry?.GetValueOrDefault("apps") is Dictionary<string, object> apps && apps.ContainsKey(AppId)) return path;
+            var fields = entry.Children ?? [];
+            var path = fields.FirstOrDefault(c => c.Value is not null && WorkshopAdoption.Same(c.Key, "path"))?.Value?.Replace(@"\\", @"\");
+            if (string.IsNullOrEmpty(path)) continue;
+            if (fields.Any(c => c.Children is not null && WorkshopAdoption.Same(c.Key, "apps") && c.Children.Any(a => a.Key == AppId))) return path;
             libraries.Add(path);
         }
         return libraries.FirstOrDefault(l => Directory.Exists(Path.Combine(l, "steamapps", "common", "DayZ"))) ?? steam;
     }
-
-    /// <summary>KeyValues text as nested dictionaries, keys case-insensitive.</summary>
-    private static Dictionary<string, object> Parse(string text)
-    {
-        var tokens = Token.Matches(text);
-        int i = 0;
-        return Block(tokens, ref i);
-    }
-
-    private static Dictionary<string, object> Block(MatchCollection tokens, ref int i)
-    {
-        var node = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-        while (i + 1 < tokens.Count && tokens[i].Groups[1].Success)
-        {
-            var key = Unescape(tokens[i++]);
-            var value = tokens[i++];
-            node[key] = value.Groups[1].Success ? Unescape(value)
-                : value.Value == "{" ? Block(tokens, ref i) : string.Empty;
-        }
-        i++;   // the closing brace
-        return node;
-    }
-
-    private static string Unescape(Match token) => token.Groups[1].Value.Replace(@"\\", @"\");
 }

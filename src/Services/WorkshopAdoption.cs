@@ -179,7 +179,7 @@ public static class WorkshopAdoption
 
     /// <summary>One key of a KeyValues text with the offsets of its key, its end, and the closing
     /// brace of its block.</summary>
-    private sealed class Node
+    internal sealed class Node
     {
         public string Key = "";
         public int Start, End, Close;
@@ -189,7 +189,7 @@ public static class WorkshopAdoption
 
     /// <summary>Reads keys up to the block's closing brace (or the end of the text at top level).
     /// Null for anything that is not KeyValues.</summary>
-    private static List<Node>? ParseBlock(string t, ref int p, bool top)
+    internal static List<Node>? ParseBlock(string t, ref int p, bool top)
     {
         var list = new List<Node>();
         while (true)
@@ -216,12 +216,7 @@ public static class WorkshopAdoption
     /// <summary>The next token: a quoted string, a brace, '\0' at the end or 'x' for anything else.</summary>
     private static (int Start, int End, char Kind) Next(string t, ref int p)
     {
-        while (p < t.Length)
-        {
-            if (char.IsWhiteSpace(t[p])) p++;
-            else if (t[p] == '/' && p + 1 < t.Length && t[p + 1] == '/') { while (p < t.Length && t[p] != '\n') p++; }
-            else break;
-        }
+        while (p < t.Length && char.IsWhiteSpace(t[p])) p++;
         if (p >= t.Length) return (p, p, '\0');
         int s = p;
         if (t[p] is '{' or '}') return (s, ++p, t[s]);
@@ -233,7 +228,7 @@ public static class WorkshopAdoption
 
     private static string Unquote(string t, int s, int e) => t[(s + 1)..(e - 1)].Replace("\\\\", "\\");
 
-    private static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+    internal static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Start of the line holding <paramref name="pos"/> when only blanks precede it there,
     /// else <paramref name="pos"/> itself.</summary>

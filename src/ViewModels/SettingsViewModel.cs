@@ -69,7 +69,7 @@ public sealed class SettingsViewModel : ObservableObject
         var now = DayZVideoConfig.Current();
         DisplayModes =
         [
-            AsInGame(now.DisplayMode switch { "fullscreen" => L.CfgFullscreen, "window" => L.CfgWindow, _ => null }),
+            AsInGame(null),
             new("fullscreen", L.CfgFullscreen),
             new("window", L.CfgWindow),
         ];
