@@ -30,11 +30,11 @@ public sealed class ApiClientReadersTests : IDisposable
     {
         _t.Set("news", """
             [{"id": 2, "title": "Blowout", "date": "2026-12-10T18:00:00+03:00", "markdown": "**soon**", "images": ["a.png", 1]},
-             {"id": 1, "title": "Open", "date": "not a date"}]
+             {"id": "1", "title": "Open", "date": "not a date"}]
             """);
         _t.Set("mods", """
             [{"id": "1559212036", "name": "@CF"}, {"id": 1564026768, "name": "@Trader"},
-             {"id": "cf", "name": "@Bad"}, {"name": "@NoId"}]
+             {"id": "cf", "name": "@Bad"}, {"id": null, "name": "@Null"}, {"name": "@NoId"}]
             """);
         using var api = _t.Api();
 
@@ -42,7 +42,8 @@ public sealed class ApiClientReadersTests : IDisposable
         Assert.Equal((2L, "Blowout", "**soon**"), (news.Id, news.Title, news.Markdown));
         Assert.Equal(new DateTimeOffset(2026, 12, 10, 15, 0, 0, TimeSpan.Zero), news.Date);
         Assert.Equal(["a.png"], news.Images);
-        Assert.Null((await api.GetNewsAsync(5))[1].Date);
+        var open = (await api.GetNewsAsync(5))[1];
+        Assert.Equal((0L, "Open", null), (open.Id, open.Title, open.Date));
 
         var skins = await api.GetSkinsAsync();
         Assert.Equal(["m1:male", "f1:female"], skins.Select(s => s.Id + ":" + s.Gender));

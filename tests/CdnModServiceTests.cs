@@ -1,4 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using StalkerLauncher.Localization;
 using StalkerLauncher.Models;
@@ -103,6 +106,40 @@ public sealed class CdnModServiceTests : IDisposable
         var e = await Assert.ThrowsAnyAsync<IOException>(() => cdn.EnsureModAsync(Mod, 0, 1, new Sink()));
         Assert.Equal(L.F(L.CdnHashMismatch, "mod.cpp"), e.Message);
         Assert.False(File.Exists(Path.Combine(ModDir, "mod.cpp")));
+    }
+
+    [Fact(Timeout = 180_000)]
+    public async Task Ensure_LeavesABaseThatNeverAnswersAnObject()
+    {
+        // The first base sends everything but objects on to the site, and holds object requests unanswered.
+        var stuck = new TcpListener(IPAddress.Loopback, 0);
+        stuck.Start();
+        var held = new List<TcpClient>();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var client = await stuck.AcceptTcpClientAsync();
+                var buffer = new byte[4096];
+                var path = Encoding.ASCII.GetString(buffer, 0, await client.GetStream().ReadAsync(buffer)).Split(' ')[1];
+                lock (held) held.Add(client);
+                if (!path.Contains("/objects/"))
+                    await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes(
+                        $"HTTP/1.1 302 Found\r\nLocation: {_t.Cdn}{path[1..]}\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
+            }
+        });
+        try
+        {
+            using var cdn = new CdnModService(Path.Combine(_t.Dir, "mods"), [$"http://{stuck.LocalEndpoint}/", _t.Cdn],
+                Path.Combine(_t.Dir, "state"));
+            Assert.Equal(ModDir, await cdn.EnsureModAsync(Mod, 0, 1, new Sink()));
+            Assert.Equal(Files["mod.cpp"], File.ReadAllBytes(Path.Combine(ModDir, "mod.cpp")));
+        }
+        finally
+        {
+            stuck.Stop();
+            lock (held) held.ForEach(c => c.Dispose());
+        }
     }
 
     [Fact]

@@ -41,7 +41,7 @@ public sealed class DayZLastServerTests : IDisposable
     {
         string chars = Path.Combine(_dir, "chars.DayZProfile"), settings = Path.Combine(_dir, "p_settings.DayZProfile");
         var before = Chars(12,
-            ("127.0.0.1", 2302, 0, 27016, "Srv"),        // the launched server, not yet known
+            ("127.0.0.1", 2302, 0, 27099, "Srv"),        // the launched server, not yet known, another query port
             ("203.0.113.77", 2402, 1, 27020, "Xy"),      // known elsewhere: 5 bytes left for the name
             ("198.51.100.9", 2302, 0, 27016, "Other"));  // unknown: stays
         File.WriteAllBytes(chars, before);

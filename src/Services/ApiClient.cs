@@ -96,11 +96,11 @@ public sealed class ApiClient : IDisposable
                 {
                     continue;
                 }
-                // A non-numeric string id becomes 0 and is skipped. A numeric id is read with
-                // GetUInt64, which throws when the value does not fit.
+                // A non-numeric string id, a number that does not fit and any other value become 0
+                // and are skipped.
                 var id = idEl.ValueKind == JsonValueKind.String
                     ? (ulong.TryParse(idEl.GetString(), out var parsed) ? parsed : 0UL)
-                    : idEl.GetUInt64();
+                    : idEl.ValueKind == JsonValueKind.Number && idEl.TryGetUInt64(out var number) ? number : 0UL;
                 if (id == 0)
                 {
                     continue;
@@ -198,7 +198,7 @@ public sealed class ApiClient : IDisposable
                 .Where(n => n.ValueKind == JsonValueKind.Object)
                 .Select(n => new NewsItem
                 {
-                    Id = n.TryGetProperty("id", out var id) && id.TryGetInt64(out var i) ? i : 0,
+                    Id = n.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.Number && id.TryGetInt64(out var i) ? i : 0,
                     Title = ReadString(n, "title"),
                     Date = ReadDate(n, "date"),
                     Updated = ReadDate(n, "updated"),

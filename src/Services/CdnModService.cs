@@ -502,7 +502,11 @@ public sealed partial class CdnModService : IDisposable
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
             if (offset > 0) request.Headers.Range = new RangeHeaderValue(offset, null);
 
-            using var response = await _files.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
+            // The headers get the same limit as a read, or a base that never answers would hold
+            // the download for good.
+            using var headersLimit = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            headersLimit.CancelAfter(ReadTimeout);
+            using var response = await _files.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, headersLimit.Token);
 
             // A 416, or a 206 whose Content-Range starts somewhere other than our offset, means
             // the part can't be continued. It is deleted so the next attempt starts from zero.

@@ -106,14 +106,10 @@ public static class DayZLastServer
             // never re-aimed.
             if (e.Address == ip && e.Port == port)
             {
-                // Mark it, or correct its query port if it is already known.
-                if (e.Flag == 0 && e.QueryPort == queryPort)
+                // Mark it known and correct its query port, unless it already is known with it.
+                if (e.Flag == 0 || (e.Flag == KnownFlag && e.QueryPort != queryPort))
                 {
                     d[e.FlagAt] = KnownFlag;
-                    changed++;
-                }
-                else if (e.Flag == KnownFlag && e.QueryPort != queryPort)
-                {
                     WriteU32(d, e.FlagAt + 1, queryPort);
                     changed++;
                 }

@@ -271,8 +271,8 @@ public sealed class SteamService : ISteamService, IDisposable
                     if (tick % 5 == 0) Log($"  state={(int)state} dlinfo={info} cur={current} total={totalBytes}");
 
                     // A download can be accepted but never queued. One
-                    // re-issue after 10 s of nothing.
-                    if (!reissued && maxBytes == 0 && !committing && all.Elapsed > TimeSpan.FromSeconds(10))
+                    // re-issue after 10 s of nothing on this mod.
+                    if (!reissued && maxBytes == 0 && !committing && stall.Elapsed > TimeSpan.FromSeconds(10))
                     {
                         Log("  re-issuing DownloadItem (no bytes yet)");
                         SteamUGC.DownloadItem(pid, true);
