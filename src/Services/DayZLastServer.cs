@@ -134,9 +134,9 @@ public static class DayZLastServer
             // The flag is written back unchanged, so the record stays known.
             d[p] = e.Flag;               p += 1;
             WriteU32(d, p, queryPort);   p += 4;
-            var nameBytes2 = Fit(name, nameBytes);
-            WriteU16(d, p, nameBytes2.Length); p += 2;
-            nameBytes2.CopyTo(d, p);
+            var encodedName = Fit(name, nameBytes);
+            WriteU16(d, p, encodedName.Length); p += 2;
+            encodedName.CopyTo(d, p);
             changed++;
         }
         // A file with nothing to change is neither written nor backed up.

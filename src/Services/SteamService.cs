@@ -182,7 +182,7 @@ public sealed class SteamService : ISteamService, IDisposable
             // on disk but Steam already knows a newer version is behind it.
             var installed = HasState(pid, EItemState.k_EItemStateInstalled);
             var needsUpdate = HasState(pid, EItemState.k_EItemStateNeedsUpdate);
-            var ownerBytes = 0UL;
+            var itemBytes = 0UL;
             // Without an update check an installed, current item is used as is.
             if (installed && !needsUpdate && !checkForUpdate)
             {
@@ -213,7 +213,7 @@ public sealed class SteamService : ISteamService, IDisposable
                 // 30 s are already spent and a landed copy is taken on the first tick.
                 var all = onlyCheck && askedForUpdate.Contains(mod.Id) ? total : Stopwatch.StartNew();
                 var stall = Stopwatch.StartNew();
-                var bytesSeen = (EItemState)SteamUGC.GetItemState(pid);
+                var lastState = (EItemState)SteamUGC.GetItemState(pid);
                 var maxBytes = 0UL;
                 var reissued = false;
                 var steamSaidOk = false;
@@ -254,19 +254,19 @@ public sealed class SteamService : ISteamService, IDisposable
                     var info = SteamUGC.GetItemDownloadInfo(pid, out var current, out var totalBytes);
                     // All bytes are in but the item hasn't landed yet: Steam is
                     // still writing the local copy, which gets the longer limit.
-                    var committing2 = info && totalBytes > 0 && current >= totalBytes;
+                    var allBytesIn = info && totalBytes > 0 && current >= totalBytes;
                     if (info && totalBytes > 0)
                     {
-                        ownerBytes = totalBytes;
+                        itemBytes = totalBytes;
                         // Example: 1,500,000,000 of 3,000,000,000 bytes reports 50.
-                        progress.Report(new ModProgress(mod.Name, i, mods.Count, current * 100.0 / totalBytes, current, totalBytes, committing2));
+                        progress.Report(new ModProgress(mod.Name, i, mods.Count, current * 100.0 / totalBytes, current, totalBytes, allBytesIn));
                     }
 
                     // Any new high-water byte count or any change of state counts as progress. A
                     // reported count that drops below maxBytes does not.
-                    if (current > maxBytes || state != bytesSeen) stall.Restart();
+                    if (current > maxBytes || state != lastState) stall.Restart();
                     maxBytes = Math.Max(maxBytes, current);
-                    bytesSeen = state;
+                    lastState = state;
 
                     if (tick % 5 == 0) Log($"  state={(int)state} dlinfo={info} cur={current} total={totalBytes}");
 
@@ -281,9 +281,9 @@ public sealed class SteamService : ISteamService, IDisposable
 
                     // With 3 GB of 3 GB in but not landed, the quiet period may last 15 minutes.
                     // Mid-transfer it may last only 2.
-                    if (stall.Elapsed > (committing2 ? CommitLimit : StallLimit))
+                    if (stall.Elapsed > (allBytesIn ? CommitLimit : StallLimit))
                     {
-                        Log($"  STALLED, giving up. finalState={(int)state} committing={committing2}");
+                        Log($"  STALLED, giving up. finalState={(int)state} committing={allBytesIn}");
                         throw new InvalidOperationException(
                             $"Steam не качает мод «{mod.Name}». Проверь, что загрузки в Steam не на паузе " +
                             "и на диске есть место, затем попробуй снова.");
@@ -294,9 +294,9 @@ public sealed class SteamService : ISteamService, IDisposable
 
             }
 
-            // ownerBytes stays 0 for an item used as is, so this last report shows 100 % with no
+            // itemBytes stays 0 for an item used as is, so this last report shows 100 % with no
             // byte counts.
-            progress.Report(new ModProgress(mod.Name, i, mods.Count, 100, ownerBytes, ownerBytes, false));
+            progress.Report(new ModProgress(mod.Name, i, mods.Count, 100, itemBytes, itemBytes, false));
             // 4096 is the size of the buffer for the folder path. A false return or an empty path
             // ends the whole run, because a gap would shift every later mod.
             if (!SteamUGC.GetItemInstallInfo(pid, out _, out var installFolder, 4096, out _) || string.IsNullOrEmpty(installFolder))

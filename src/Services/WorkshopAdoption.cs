@@ -153,10 +153,10 @@ public static class WorkshopAdoption
                 values.AddRange([("latest_timeupdated", u), ("latest_manifest", m)]);
             }
             var item = new StringBuilder();
-            string i1 = indent + "\t";
-            item.Append(i1).Append('"').Append(key).Append('"').Append(nl).Append(i1).Append('{').Append(nl);
-            foreach (var (k, v) in values) item.Append(i1).Append("\t\"").Append(k).Append("\"\t\t\"").Append(v).Append('"').Append(nl);
-            item.Append(i1).Append('}').Append(nl);
+            string itemIndent = indent + "\t";
+            item.Append(itemIndent).Append('"').Append(key).Append('"').Append(nl).Append(itemIndent).Append('{').Append(nl);
+            foreach (var (k, v) in values) item.Append(itemIndent).Append("\t\"").Append(k).Append("\"\t\t\"").Append(v).Append('"').Append(nl);
+            item.Append(itemIndent).Append('}').Append(nl);
 
             if (section is null)
             {
