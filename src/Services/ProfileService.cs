@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using StalkerLauncher.Localization;
 using StalkerLauncher.Models;
 
 namespace StalkerLauncher.Services
@@ -56,7 +57,7 @@ namespace StalkerLauncher.Services
             // asking.
             var value = nick?.Trim() ?? string.Empty;
             return value.Length < NickMin || value.Length > NickMax || !NickChars.IsMatch(value)
-                ? StalkerLauncher.Localization.L.NickRules : null;
+                ? L.NickRules : null;
         }
 
         /// <summary>
@@ -112,7 +113,7 @@ namespace StalkerLauncher.Services
         {
             var steamId = _steamId();
             if (steamId == 0)
-                return new NickChange(false, StalkerLauncher.Localization.L.SteamNeeded);
+                return new NickChange(false, L.SteamNeeded);
             // Runs of spaces collapse to one, so "Big   Boss" is checked and sent as "Big Boss".
             var asked = Regex.Replace(nick.Trim(), " {2,}", " ");
             var problem = NickProblem(asked);
@@ -125,7 +126,7 @@ namespace StalkerLauncher.Services
             // Only an explicit false stops here; a null check or a null Available carries on.
             if (check != null && check.Available == false)
                 return new NickChange(false, check.Reason
-                    ?? StalkerLauncher.Localization.L.NickRejectedPlain);
+                    ?? L.NickRejectedPlain);
 
             // One retry when a kept token is refused by the site.
             for (var attempt = 0; attempt < 2; attempt++)
@@ -140,7 +141,7 @@ namespace StalkerLauncher.Services
                     var (got, help) = await AuthorizeAsync(steamId, waitingForBrowser, wrongSteamInBrowser, ct);
                     token = got;
                     if (token == null)
-                        return new NickChange(false, help ?? StalkerLauncher.Localization.L.NickAuthFailed);
+                        return new NickChange(false, help ?? L.NickAuthFailed);
                     fresh = true;
                 }
 
@@ -151,15 +152,15 @@ namespace StalkerLauncher.Services
                 {
                     _token = null;
                     if (fresh)
-                        return new NickChange(false, StalkerLauncher.Localization.L.NickAuthFailed);
+                        return new NickChange(false, L.NickAuthFailed);
                     continue;
                 }
                 Remember(reply);
                 return reply.Ok
-                    ? new NickChange(true, StalkerLauncher.Localization.L.NickSaved)
+                    ? new NickChange(true, L.NickSaved)
                     : new NickChange(false, MessageFor(reply));
             }
-            return new NickChange(false, StalkerLauncher.Localization.L.NickAuthFailed);
+            return new NickChange(false, L.NickAuthFailed);
         }
 
         /// <summary>Starts one verification, opens the system browser, and polls the site until it approves, refuses, or the window closes.</summary>
@@ -180,7 +181,7 @@ namespace StalkerLauncher.Services
             if (!Uri.TryCreate(start.Url, UriKind.Absolute, out var page)
                 || page.Scheme != Uri.UriSchemeHttps
                 || !page.Host.Equals(new Uri("https://gamehub.example/").Host, StringComparison.OrdinalIgnoreCase))
-                return (null, StalkerLauncher.Localization.L.SiteUnreachable);
+                return (null, L.SiteUnreachable);
 
             // The code is shown before the browser opens so the player can compare it on the page.
             waitingForBrowser(start.Code);
@@ -192,7 +193,7 @@ namespace StalkerLauncher.Services
             }
             catch
             {
-                return (null, StalkerLauncher.Localization.L.NickBrowserFailed);
+                return (null, L.NickBrowserFailed);
             }
 
             // The site's lifetime is held between 1 and 15 minutes, and the poll interval between
@@ -225,16 +226,16 @@ namespace StalkerLauncher.Services
                         }
                         break;
                     case AuthPollStatus.Expired:
-                        return (null, StalkerLauncher.Localization.L.NickAuthExpired);
+                        return (null, L.NickAuthExpired);
                     case AuthPollStatus.Unauthorized:
-                        return (null, StalkerLauncher.Localization.L.SiteRefusedKey);
+                        return (null, L.SiteRefusedKey);
                     case AuthPollStatus.TooManyRequests:
                         // Backs off by doubling up to 10 seconds, for example 3, 6, 10.
                         interval = Math.Min(interval * 2, 10);
                         break;
                 }
             }
-            return (null, StalkerLauncher.Localization.L.NickAuthExpired);
+            return (null, L.NickAuthExpired);
         }
 
         /// <summary>
@@ -275,15 +276,15 @@ namespace StalkerLauncher.Services
             // line.
             return reply.Error switch
             {
-                ProfileError.NoSteam => StalkerLauncher.Localization.L.SteamNeeded,
-                ProfileError.NickInvalid => StalkerLauncher.Localization.L.NickRejectedRules,
-                ProfileError.NickRejected => reply.Reason ?? StalkerLauncher.Localization.L.NickRejectedPlain,
-                ProfileError.SkinInvalid => StalkerLauncher.Localization.L.SkinRejected,
-                ProfileError.Unauthorized => StalkerLauncher.Localization.L.SiteRefusedKey,
-                ProfileError.TooManyRequests => StalkerLauncher.Localization.L.SiteTooMany,
-                ProfileError.AuthRequired => StalkerLauncher.Localization.L.NickAuthFailed,
-                ProfileError.BadSteamId => StalkerLauncher.Localization.L.SiteRefusedSteam,
-                _ => StalkerLauncher.Localization.L.SiteUnreachable,
+                ProfileError.NoSteam => L.SteamNeeded,
+                ProfileError.NickInvalid => L.NickRejectedRules,
+                ProfileError.NickRejected => reply.Reason ?? L.NickRejectedPlain,
+                ProfileError.SkinInvalid => L.SkinRejected,
+                ProfileError.Unauthorized => L.SiteRefusedKey,
+                ProfileError.TooManyRequests => L.SiteTooMany,
+                ProfileError.AuthRequired => L.NickAuthFailed,
+                ProfileError.BadSteamId => L.SiteRefusedSteam,
+                _ => L.SiteUnreachable,
             };
         }
     }
