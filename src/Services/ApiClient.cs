@@ -392,9 +392,8 @@ public sealed class ApiClient : IDisposable
     private static bool? ReadPromoFlag(JsonElement root, string name)
     {
         // The flags live under the promo object.
-        JsonElement el;
         if (root.TryGetProperty("promo", out var p) && p.ValueKind == JsonValueKind.Object
-            && p.TryGetProperty(name, out el))
+            && p.TryGetProperty(name, out var el))
         {
             // A number is read as an int32: 0 gives false and any other int gives true. A
             // fractional or out-of-range number, or a string, gives null.
@@ -436,7 +435,7 @@ public sealed class ApiClient : IDisposable
             {
                 return (null, ProfileError.BadSteamId);
             }
-            if (!(response.IsSuccessStatusCode))
+            if (!response.IsSuccessStatusCode)
             {
                 return (null, ProfileError.Unreachable);
             }
@@ -494,7 +493,7 @@ public sealed class ApiClient : IDisposable
             {
                 return new AuthPoll(AuthPollStatus.TooManyRequests, false, null);
             }
-            if (!(response.IsSuccessStatusCode))
+            if (!response.IsSuccessStatusCode)
             {
                 return new AuthPoll(AuthPollStatus.Unreachable, false, null);
             }

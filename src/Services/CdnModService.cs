@@ -628,18 +628,18 @@ public sealed partial class CdnModService : IDisposable
                 // that long.
                 cts.CancelAfter(2500);
                 using var response = await _meta.GetAsync($"{b}ping.txt", HttpCompletionOption.ResponseHeadersRead, cts.Token);
-                return (b, response.IsSuccessStatusCode ? clock.ElapsedMilliseconds : long.MaxValue);
+                return (Base: b, Ms: response.IsSuccessStatusCode ? clock.ElapsedMilliseconds : long.MaxValue);
             }
             catch
             {
-                return (b, long.MaxValue);
+                return (Base: b, Ms: long.MaxValue);
             }
         }));
 
         // OrderBy is stable and its key is only 0 or 1, so measured time does not change the
         // order. Bases that answered keep their configured order ahead of those that failed. For
         // example, A failed, B took 40 ms and C took 10 ms gives B, C, A.
-        return _bases = [.. rounds.OrderBy(r => r.Item2 == long.MaxValue ? 1 : 0).Select(r => r.Item1)];
+        return _bases = [.. rounds.OrderBy(r => r.Ms == long.MaxValue ? 1 : 0).Select(r => r.Base)];
     }
 
     private async Task<CdnIndex> GetIndexAsync(CancellationToken ct)

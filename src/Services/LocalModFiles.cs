@@ -86,7 +86,6 @@ public sealed class LocalModFiles
         if (string.IsNullOrWhiteSpace(gamePath)) return null;
 
         string path;
-        string? drive;
         try
         {
             // Trailing separators are dropped so the directory walk starts at the game folder
@@ -97,7 +96,7 @@ public sealed class LocalModFiles
         {
             return null;
         }
-        drive = DriveOf(path);
+        var drive = DriveOf(path);
         if (drive is null) return null;
 
         // The folder the launcher has always used, where there is nothing better to move to.
