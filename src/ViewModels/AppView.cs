@@ -1,7 +1,3 @@
-using Microsoft.Win32;
-using StalkerLauncher.Models;
-using StalkerLauncher.ViewModels;
-
 namespace StalkerLauncher.ViewModels;
 
 /// <summary>
